@@ -27,26 +27,18 @@ namespace M2RfidWedge.Tests
             Assert.Equal(new[] { "powerLevel", "worstCaseOffTime" }, changed.Distinct());
         }
 
-        [Fact]
-        public void WorstCaseOffTime_IsZeroAtTheContinuousDutyPower()
+        // Zero at the continuous-duty limit; above it, the scan's energy at the limit less the scan time.
+        [Theory]
+        [InlineData(2700, 0.0)]
+        [InlineData(3000, 1.99)]
+        public void WorstCaseOffTime_FollowsTheDutyCycleRule(int power, double offTime)
         {
             RfidModel model = new RfidModel();
             model.maxPowerAt100DutyCycle = 2700;
             model.scanTimeSeconds = 2.0;
-            model.powerLevel = 2700;
+            model.powerLevel = power;
 
-            Assert.Equal(0.0, model.worstCaseOffTime);
-        }
-
-        [Fact]
-        public void WorstCaseOffTime_AboveTheContinuousDutyPower_FollowsTheEnergyOfTheScan()
-        {
-            RfidModel model = new RfidModel();
-            model.maxPowerAt100DutyCycle = 2700;
-            model.scanTimeSeconds = 2.0;
-            model.powerLevel = 3000;
-
-            Assert.Equal(1.99, model.worstCaseOffTime, 2);
+            Assert.Equal(offTime, model.worstCaseOffTime, 2);
         }
     }
 }
