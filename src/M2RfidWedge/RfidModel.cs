@@ -861,13 +861,16 @@ namespace M2RfidWedge
 								if (deviceParameters != null)
 								{
 									RegistryKey childKey = deviceParameters.OpenSubKey("Device Parameters");
+									deviceParameters.Close();
 									if (childKey != null)
 									{
 										port = "tmr:///" + (string)(childKey.GetValue("PortName"));
+										childKey.Close();
 										break;
 									}
 								}
 							}
+							parentKey.Close();
 						}
 					}
 					catch
@@ -1218,7 +1221,10 @@ namespace M2RfidWedge
 				try
 				{
 					// Embedded resource M2RfidWedge.Firmware.Micro.sim or Nano.sim.
-					RfidReader.FirmwareLoad(Assembly.GetExecutingAssembly().GetManifestResourceStream("M2RfidWedge.Firmware." + filename));
+					using (Stream firmware = Assembly.GetExecutingAssembly().GetManifestResourceStream("M2RfidWedge.Firmware." + filename))
+					{
+						RfidReader.FirmwareLoad(firmware);
+					}
 				}
 				catch (Exception e)
 				{
@@ -1296,6 +1302,10 @@ namespace M2RfidWedge
 				// Manual-reset event. Resetting before each wait drops any trigger that fired
 				// while the previous scan ran.
 				hScanEvent.Reset();
+				if (true == timeToQuit)
+				{
+					break;
+				}
 				hScanEvent.WaitOne();
 				if (true == timeToQuit)
 				{
@@ -1849,12 +1859,12 @@ namespace M2RfidWedge
 						break;
 
 					case 21:
-						sValue = sValue + ((tagBytes[3] & 0x3F).ToString("X"));
-						sValue = sValue + ((tagBytes[4] & 0xFF).ToString("X"));
-						sValue = sValue + ((tagBytes[5] & 0xFF).ToString("X"));
-						sValue = sValue + ((tagBytes[6] & 0xFF).ToString("X"));
-						sValue = sValue + ((tagBytes[7] & 0xF0).ToString("X"));
-						sValue = sValue + ((tagBytes[8] & 0xFF).ToString("X"));
+						sValue = sValue + ((tagBytes[3] & 0x3F).ToString("X2"));
+						sValue = sValue + ((tagBytes[4] & 0xFF).ToString("X2"));
+						sValue = sValue + ((tagBytes[5] & 0xFF).ToString("X2"));
+						sValue = sValue + ((tagBytes[6] & 0xFF).ToString("X2"));
+						sValue = sValue + ((tagBytes[7] & 0xF0).ToString("X2"));
+						sValue = sValue + ((tagBytes[8] & 0xFF).ToString("X2"));
 
 						TrailerLength = (tagBytes[9] & 0xFF) << 3;
 						TrailerLength += (tagBytes[10] & 0xE0) >> 5;
@@ -1906,7 +1916,7 @@ namespace M2RfidWedge
 						AxelSpacing += 9;
 
 						RunningGearLocation = Convert.ToByte((tagBytes[10] & 0x03) << 3);
-						RunningGearLocation += Convert.ToByte((tagBytes[11] & 0xE0) >> 3);
+						RunningGearLocation += Convert.ToByte((tagBytes[11] & 0xE0) >> 5);
 						RunningGearLocation += 12;
 
 						NumberOfLengths = Convert.ToByte((tagBytes[11] & 0x1C) >> 2);
@@ -2628,6 +2638,10 @@ namespace M2RfidWedge
 							break;
 						case '~':
 							StuffKeyStroke(ref input, ref inputLength, VK_BACKQUOTE, true);
+							break;
+						case '\n':
+							// LF has no key of its own and is typed as Enter, the key of CR.
+							StuffKeyStroke(ref input, ref inputLength, (Int16)'\r', false);
 							break;
 						default:
 							// Digits, space, tab and CR have virtual-key codes equal to their

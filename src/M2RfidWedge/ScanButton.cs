@@ -106,6 +106,8 @@ namespace M2RfidWedge
                     // back.
                     if (RegistryValueKind.Binary == hKeypad.GetValueKind(button_key))
                         restoreButton_P = (byte[])hKeypad.GetValue(button_key);
+                    else
+                        restoreButton_P = null;
                 }
                 catch
                 {
@@ -117,6 +119,10 @@ namespace M2RfidWedge
                     if (RegistryValueKind.String == hKeypad.GetValueKind(launch_key))
                     {
                         restoreLaunch_P = (string)hKeypad.GetValue(launch_key);
+                    }
+                    else
+                    {
+                        restoreLaunch_P = "";
                     }
                 }
                 catch
@@ -226,6 +232,13 @@ namespace M2RfidWedge
                 }
             }
             catch{}
+            finally
+            {
+                if (null != hKeypad)
+                    hKeypad.Close();
+
+                configuredScanButton = 0;
+            }
         }
     }
 }

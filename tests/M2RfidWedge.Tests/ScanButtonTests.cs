@@ -112,6 +112,7 @@ namespace M2RfidWedge.Tests
 
             Assert.Equal(new byte[] { 1, 2, 3 }, (byte[])Value("Button_P1"));
             Assert.Equal("other.exe", Value("Launch_P1"));
+            Assert.Equal(0, scanButton.GetScanButton());
         }
 
         [Theory]
