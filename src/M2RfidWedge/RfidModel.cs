@@ -574,7 +574,7 @@ namespace M2RfidWedge
 			{
 				if (key != null)
 				{
-					key.SetValue("lastShutdownTick", (int)lastShutdownTick);
+					key.SetValue("lastShutdownTick", lastShutdownTick);
 				}
 			}
 
@@ -987,7 +987,7 @@ namespace M2RfidWedge
 					// The region is written only when the module reports UNSPEC, and only if the
 					// module supports it; otherwise startup fails.
 					if ((ThingMagic.Reader.Region)(RfidReader.ParamGet("/reader/region/id")) ==
-						(ThingMagic.Reader.Region)ThingMagic.Reader.Region.UNSPEC)
+						ThingMagic.Reader.Region.UNSPEC)
 					{
 						ThingMagic.Reader.Region[] supportedRegions =
 							(ThingMagic.Reader.Region[])(RfidReader.ParamGet("/reader/region/supportedRegions"));
@@ -1053,7 +1053,7 @@ namespace M2RfidWedge
 					}
 
 					// Bits 2–3 of the expansion ID. For example, 0x2C gives 3.
-					moduleBoardVersion = (((uint)expansionID & 0x000c) >> 2).ToString();
+					moduleBoardVersion = ((expansionID & 0x000c) >> 2).ToString();
 					moduleHardwareVersion = (string)(RfidReader.ParamGet("/reader/version/hardware"));
 
 					// Expects "version-date-bootloader". Fewer than three dash-separated parts
@@ -1729,7 +1729,7 @@ namespace M2RfidWedge
 				temp = temp + 1;
 				if ((rawValue < 27) && (rawValue > -1))
 				{
-					equipMarkChar1 = alphaChars[Convert.ToChar(temp)];
+					equipMarkChar1 = alphaChars[temp];
 				}
 				else
 				{
@@ -1741,7 +1741,7 @@ namespace M2RfidWedge
 				int rawValue2 = temp;
 				if ((temp < 27) && (temp > -1))
 				{
-					equipMarkChar2 = alphaChars[Convert.ToChar(temp)];
+					equipMarkChar2 = alphaChars[temp];
 				}
 				else if ((temp < 256) && (temp > -1))
 				{
@@ -1757,7 +1757,7 @@ namespace M2RfidWedge
 				int rawValue3 = temp;
 				if ((temp < 27) && (temp > -1))
 				{
-					equipMarkChar3 = alphaChars[Convert.ToChar(temp)];
+					equipMarkChar3 = alphaChars[temp];
 				}
 				else if ((temp < 256) && (temp > -1))
 				{
@@ -1771,7 +1771,7 @@ namespace M2RfidWedge
 				temp = Convert.ToInt32(scratchBits - ((rawValue * 19683) + (rawValue2 * 729) + (rawValue3 * 27))); // fourth number, 1 = 27^0
 				if ((temp < 27) && (temp > -1))
 				{
-					equipMarkChar4 = alphaChars[Convert.ToChar(temp)];
+					equipMarkChar4 = alphaChars[temp];
 				}
 				else if ((temp < 256) && (temp > -1))
 				{
@@ -1803,7 +1803,7 @@ namespace M2RfidWedge
 
 						// High nibble of byte 7 doubled plus the top bit of byte 8. For example,
 						// 0x20 and 0x80 give 5.
-						numberOfAxles = (byte)(numberOfAxles + (byte)(((tagBytes[8] & 0x80) >> 7)));
+						numberOfAxles = (byte)(numberOfAxles + ((tagBytes[8] & 0x80) >> 7));
 
 						bearingType = Convert.ToByte((tagBytes[8] & 0x70) >> 4);
 						break;
@@ -2411,7 +2411,7 @@ namespace M2RfidWedge
 				}
 				else
 				{
-					input[i].type = (uint)INPUT_KEYBOARD;
+					input[i].type = INPUT_KEYBOARD;
 					input[i].U.ki.wVk = VK_SHIFT;
 					input[i].U.ki.wScan = 0x00;
 					input[i].U.ki.dwFlags = 0;
@@ -2420,7 +2420,7 @@ namespace M2RfidWedge
 					i++;
 				}
 			}
-			input[i].type = (uint)INPUT_KEYBOARD;
+			input[i].type = INPUT_KEYBOARD;
 			input[i].U.ki.wVk = wVK;
 			input[i].U.ki.wScan = 0x00;
 			input[i].U.ki.dwFlags = 0;
@@ -2428,7 +2428,7 @@ namespace M2RfidWedge
 			input[i].U.ki.dwExtraInfo = UIntPtr.Zero;
 			i++;
 
-			input[i].type = (uint)INPUT_KEYBOARD;
+			input[i].type = INPUT_KEYBOARD;
 			input[i].U.ki.wVk = wVK;
 			input[i].U.ki.wScan = 0x00;
 			input[i].U.ki.dwFlags = KEYEVENTF.KEYUP;
@@ -2438,7 +2438,7 @@ namespace M2RfidWedge
 
 			if (shifted)
 			{
-				input[i].type = (uint)INPUT_KEYBOARD;
+				input[i].type = INPUT_KEYBOARD;
 				input[i].U.ki.wVk = VK_SHIFT;
 				input[i].U.ki.wScan = 0x00;
 				input[i].U.ki.dwFlags = KEYEVENTF.KEYUP;
@@ -2485,28 +2485,28 @@ namespace M2RfidWedge
 				thread.Join();
 
 				// Ctrl down, V down, V up, Ctrl up pastes the clipboard into the focused window.
-				input[0].type = (uint)INPUT_KEYBOARD;
+				input[0].type = INPUT_KEYBOARD;
 				input[0].U.ki.wVk = 0x11; //VK_CONTROL;
 				input[0].U.ki.wScan = 0x00;
 				input[0].U.ki.dwFlags = 0;
 				input[0].U.ki.time = 0x00;
 				input[0].U.ki.dwExtraInfo = UIntPtr.Zero;
 
-				input[1].type = (uint)INPUT_KEYBOARD;
+				input[1].type = INPUT_KEYBOARD;
 				input[1].U.ki.wVk = 0x56; // V
 				input[1].U.ki.wScan = 0x00;
 				input[1].U.ki.dwFlags = 0;
 				input[1].U.ki.time = 0x00;
 				input[1].U.ki.dwExtraInfo = UIntPtr.Zero;
 
-				input[2].type = (uint)INPUT_KEYBOARD;
+				input[2].type = INPUT_KEYBOARD;
 				input[2].U.ki.wVk = 0x56; //V;
 				input[2].U.ki.wScan = 0x00;
 				input[2].U.ki.dwFlags = KEYEVENTF.KEYUP;
 				input[2].U.ki.time = 0x00;
 				input[2].U.ki.dwExtraInfo = UIntPtr.Zero;
 
-				input[3].type = (uint)INPUT_KEYBOARD;
+				input[3].type = INPUT_KEYBOARD;
 				input[3].U.ki.wVk = 0x11; //VK_CONTROL;
 				input[3].U.ki.wScan = 0x00;
 				input[3].U.ki.dwFlags = KEYEVENTF.KEYUP;
@@ -2529,18 +2529,18 @@ namespace M2RfidWedge
 					// Shift and lowercase letters are mapped to the same key without it.
 					if (('A' <= s[i]) && (s[i] <= 'Z'))
 					{
-						StuffKeyStroke(ref input, ref inputLength, (Int16)(char)s[i], true);
+						StuffKeyStroke(ref input, ref inputLength, (Int16)s[i], true);
 						continue;
 					}
 					if (('a' <= s[i]) && (s[i] <= 'z'))
 					{
-						StuffKeyStroke(ref input, ref inputLength, (Int16)(char)(s[i] - ('a' - 'A')), false);
+						StuffKeyStroke(ref input, ref inputLength, (Int16)(s[i] - ('a' - 'A')), false);
 						continue;
 					}
 					
 					// Punctuation uses the OEM key positions of a US layout. Other layouts may
 					// produce different characters.
-					UInt32 keyNum = (UInt32)(s[i]);
+					UInt32 keyNum = s[i];
 					switch (keyNum)
 					{
 						case '!':
@@ -2646,7 +2646,7 @@ namespace M2RfidWedge
 						default:
 							// Digits, space, tab and CR have virtual-key codes equal to their
 							// character codes.
-							StuffKeyStroke(ref input, ref inputLength, (Int16)(char)s[i], false);
+							StuffKeyStroke(ref input, ref inputLength, (Int16)s[i], false);
 							break;
 					}
 				}
@@ -2663,16 +2663,16 @@ namespace M2RfidWedge
 
 				for (int i = 0; i < s.Length; i++)
 				{
-					input[counter].type = (uint)INPUT_KEYBOARD;
-					input[counter].U.ki.wVk = (Int16)0x00;
+					input[counter].type = INPUT_KEYBOARD;
+					input[counter].U.ki.wVk = 0x00;
 					input[counter].U.ki.wScan = (Int16)s[i];
 					input[counter].U.ki.dwFlags = KEYEVENTF.UNICODE;
 					input[counter].U.ki.time = 0x00;
 					input[counter].U.ki.dwExtraInfo = UIntPtr.Zero;
 					counter++;
 
-					input[counter].type = (uint)INPUT_KEYBOARD;
-					input[counter].U.ki.wVk = (Int16)0x00;
+					input[counter].type = INPUT_KEYBOARD;
+					input[counter].U.ki.wVk = 0x00;
 					input[counter].U.ki.wScan = (Int16)s[i];
 					input[counter].U.ki.dwFlags = (KEYEVENTF.KEYUP | KEYEVENTF.UNICODE);
 					input[counter].U.ki.time = 0x00;
