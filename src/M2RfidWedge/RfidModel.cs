@@ -714,61 +714,61 @@ namespace M2RfidWedge
 		{
 			try
 			{
-				ThingMagic.Gen2.Session iv_session;
+				ThingMagic.Gen2.Session session;
 				switch (TagContentionSessionIndex)
 				{
 					// Indexes are clamped to 0..3 by their setters; any other value falls back to
 					// S0 and A.
 					default:
 						{
-							iv_session = ThingMagic.Gen2.Session.S0;
+							session = ThingMagic.Gen2.Session.S0;
 							break;
 						}
 					case 1:
 						{
-							iv_session = ThingMagic.Gen2.Session.S1;
+							session = ThingMagic.Gen2.Session.S1;
 							break;
 						}
 					case 2:
 						{
-							iv_session = ThingMagic.Gen2.Session.S2;
+							session = ThingMagic.Gen2.Session.S2;
 							break;
 						}
 					case 3:
 						{
-							iv_session = ThingMagic.Gen2.Session.S3;
+							session = ThingMagic.Gen2.Session.S3;
 							break;
 						}
 				}
 
-				RfidReader.ParamSet("/reader/gen2/session", iv_session);
+				RfidReader.ParamSet("/reader/gen2/session", session);
 
-				ThingMagic.Gen2.Target iv_target;
+				ThingMagic.Gen2.Target target;
 				switch (TagContentionTargetIndex)
 				{
 					default:
 						{
-							iv_target = ThingMagic.Gen2.Target.A;
+							target = ThingMagic.Gen2.Target.A;
 							break;
 						}
 					case 1:
 						{
-							iv_target = ThingMagic.Gen2.Target.B;
+							target = ThingMagic.Gen2.Target.B;
 							break;
 						}
 					case 2:
 						{
-							iv_target = ThingMagic.Gen2.Target.AB;
+							target = ThingMagic.Gen2.Target.AB;
 							break;
 						}
 					case 3:
 						{
-							iv_target = ThingMagic.Gen2.Target.BA;
+							target = ThingMagic.Gen2.Target.BA;
 							break;
 						}
 				}
 
-				RfidReader.ParamSet("/reader/gen2/target", iv_target);
+				RfidReader.ParamSet("/reader/gen2/target", target);
 			}
 			catch
 			{
