@@ -478,9 +478,9 @@ namespace M2RfidWedge
 				return false;
 			}
 
-			// Accepted types: 0x00, RFID, both MICRORFID variants and TRNSCORE. Any other
-			// expansion type is rejected.
-			if ((0 != (expansionID & EXPANSION_ID_TYPE_MASK)) &&
+			// Accepted types: BARCODE_RFID (0x00), RFID, both MICRORFID variants and TRNSCORE. Any
+			// other expansion type is rejected.
+			if ((EXPANSION_ID_BARCODE_RFID != (expansionID & EXPANSION_ID_TYPE_MASK)) &&
 				(EXPANSION_ID_RFID != (expansionID & EXPANSION_ID_TYPE_MASK)) &&
 				(EXPANSION_ID_BARCODE_MICRORFID != (expansionID & EXPANSION_ID_TYPE_MASK)) &&
 				(EXPANSION_ID_BARCODE_MICRORFID_EU != (expansionID & EXPANSION_ID_TYPE_MASK)) &&
