@@ -46,7 +46,7 @@ namespace M2RfidWedge
         }
         #endregion
 
-        #region Public Branch
+        #region Public Properties
         public object CurrentView
         {
             get { return _currentView; }
